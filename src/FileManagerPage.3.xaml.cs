@@ -1,0 +1,117 @@
+using System;
+using System.Net.Http;
+using System.Threading.Tasks;
+using Microsoft.UI.Dispatching;
+using Microsoft.UI.Xaml;
+using Microsoft.UI.Xaml.Controls;
+using Microsoft.UI.Xaml.Markup;
+using Microsoft.UI.Xaml.Media.Imaging;
+using Microsoft.UI.Windowing;
+using System.Runtime.InteropServices;
+using Windows.Graphics;
+using Windows.Storage;
+using Windows.Storage.Pickers;
+using Talrevel.Models;
+using Talrevel.Services;
+using Windows.Media.Playback;
+using Windows.Media.Core;
+using Windows.System;
+
+namespace Talrevel.Views;
+
+public sealed partial class FileManagerPage : Page 
+{
+    private void SetUploadProgress(double p)
+    {
+        UploadProgressBar.Value = p;
+    }
+
+    private void SetUploadStatus(string s)
+    {
+        UploadStatusText.Text = s;
+    }
+
+    private void SetDownloadProgress(double p)
+    {
+        DownloadProgressBar.Value = p;
+    }
+
+    private void SetDownloadStatus(string s)
+    {
+        DownloadStatusText.Text = s;
+    }
+
+    private async void UserSearchBox_TextChanged(AutoSuggestBox s, AutoSuggestBoxTextChangedEventArgs a)
+    {
+        // Only typed text triggers a search, so choosing a suggestion or setting Text from code
+        // does not, and one or two characters are ignored.
+        if (a.Reason == AutoSuggestionBoxTextChangeReason.UserInput && s.Text.Length > 2)
+        {
+            // Each keystroke starts its own search; a slower earlier reply can land after a later
+            // one and overwrite the suggestions with results for older text.
+            var users = await _apiService.SearchUsersAsync(s.Text);
+            s.ItemsSource = users;
+        }
+    }
+
+    private void OnRecordingWarning(object s, string msg)
+    {
+        // The warning can arrive off the UI thread, so the dialog is built and shown on the page's
+        // dispatcher.
+        DispatcherQueue.TryEnqueue(() =>
+        {
+            var dialog = new ContentDialog
+            {
+                Title = "Recording Warning",
+                Content = msg,
+                CloseButtonText = "OK",
+                XamlRoot = this.XamlRoot
+            };
+            // The show is not awaited; WinUI allows one open ContentDialog per XamlRoot, so a
+            // second warning while one is open fails inside the discarded task.
+            _ = dialog.ShowAsync();
+        });
+    }
+
+    private async Task RefreshDriveAsync()
+    {
+        await _virtualDriveService.RefreshDriveContentAsync(null);
+    }
+
+    // Tile layout for a file: name, size, icon and a live-updating thumbnail
+    private static DataTemplate CreateFileTileTemplate()
+    {
+        const string xaml =
+            "<DataTemplate xmlns=\"http://schemas.microsoft.com/winfx/2006/xaml/presentation\">" +
+            "<Grid>" +
+            "<TextBlock Text=\"{Binding Name}\"/>" +
+            "<TextBlock Text=\"{Binding DisplaySize}\"/>" +
+            "<FontIcon Glyph=\"{Binding IconGlyph}\"/>" +
+            "<Image Source=\"{Binding ThumbnailSource, Mode=OneWay}\"/>" +
+            "</Grid>" +
+            "</DataTemplate>";
+        // The markup is parsed again on every call, so each call returns a new template.
+        return (DataTemplate)XamlReader.Load(xaml);
+    }
+
+    // Row layout for a file: icon, name, size and upload date
+    private static DataTemplate CreateFileRowTemplate()
+    {
+        const string xaml =
+            "<DataTemplate xmlns=\"http://schemas.microsoft.com/winfx/2006/xaml/presentation\">" +
+            "<Grid>" +
+            "<Grid.ColumnDefinitions>" +
+            "<ColumnDefinition Width=\"Auto\"/>" +
+            "<ColumnDefinition Width=\"*\"/>" +
+            "<ColumnDefinition Width=\"Auto\"/>" +
+            "<ColumnDefinition Width=\"Auto\"/>" +
+            "</Grid.ColumnDefinitions>" +
+            "<FontIcon Grid.Column=\"0\" Glyph=\"{Binding IconGlyph, Mode=OneTime}\"/>" +
+            "<TextBlock Grid.Column=\"1\" Text=\"{Binding Name, Mode=OneTime}\"/>" +
+            "<TextBlock Grid.Column=\"2\" Text=\"{Binding DisplaySize, Mode=OneTime}\"/>" +
+            "<TextBlock Grid.Column=\"3\" Text=\"{Binding UploadedAt, Mode=OneTime}\"/>" +
+            "</Grid>" +
+            "</DataTemplate>";
+        return (DataTemplate)XamlReader.Load(xaml);
+    }
+}
