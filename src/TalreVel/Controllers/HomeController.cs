@@ -76,7 +76,7 @@ namespace TalreVel.Controllers
             sPath = sPath1[0] + sPath1[1] + sPath1[2];
 
             var subFolder = Guid.NewGuid().ToString().Substring(0,2);
-            string path = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Upload\\" + sPath + "\\" + subFolder);
+            string path = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Upload", sPath, subFolder);
             if (!Directory.Exists(path))
             {
                 Directory.CreateDirectory(path);
@@ -163,7 +163,7 @@ namespace TalreVel.Controllers
             var sPath1 = sPathy[0].Split('/');
             sPath = sPath1[0] + sPath1[1] + sPath1[2];
 
-            string path = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Upload\\" + sPath);
+            string path = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Upload", sPath);
             if (!Directory.Exists(path))
             {
                 Directory.CreateDirectory(path);
