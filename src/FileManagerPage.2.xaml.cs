@@ -116,7 +116,7 @@ public sealed partial class FileManagerPage : Page
             {
                 await _apiService.RenameFileAsync(item.Id, newName);
                 await LoadFilesAsync();
-                RefreshStorageInfo();
+                await LoadStorageUsageAsync();
             }
         }
     }
@@ -129,7 +129,7 @@ public sealed partial class FileManagerPage : Page
         var item = button.DataContext as FileItem;
         if (item == null) return;
 
-        _ = DeleteFileAsync(item);
+        _ = DeleteWithConfirmationAsync(item);
     }
 
     private async Task DeleteFileAsync(FileItem item)
@@ -148,7 +148,7 @@ public sealed partial class FileManagerPage : Page
         {
             await _apiService.DeleteFileAsync(item.Id);
             await LoadFilesAsync();
-            RefreshStorageInfo();
+            await LoadStorageUsageAsync();
         }
     }
 
@@ -261,7 +261,7 @@ public sealed partial class FileManagerPage : Page
         {
             Windows.Graphics.Capture.GraphicsCaptureItem item = null!;
             
-            var window = WindowNative.GetWindowHandle((Application.Current as App)?.Window);
+            var window = WindowNative.GetWindowHandle((Application.Current as App)?.MainWindow);
             
             // Captures this app's own window. A null item means the capture could not be created,
             // and the method returns without a message.
@@ -278,7 +278,7 @@ public sealed partial class FileManagerPage : Page
             // The upload runs only if the capture actually wrote the file.
             if (File.Exists(tempPath))
             {
-                await UploadScreenshotAsync(tempPath);
+                await HandleScreenshotCaptureAsync(tempPath);
             }
         }
         catch (Exception ex)
@@ -294,10 +294,10 @@ public sealed partial class FileManagerPage : Page
             if (File.Exists(path))
             {
                 var result = await _apiService.UploadFileAsync(path, _currentFolderId);
-                if (result != null)
+                if (result.success)
                 {
                     await LoadFilesAsync();
-                    RefreshStorageInfo();
+                    await LoadStorageUsageAsync();
                 }
             }
         }
@@ -306,60 +306,6 @@ public sealed partial class FileManagerPage : Page
             await ShowDialogAsync("Upload Error", $"Failed to upload screenshot: {ex.Message}");
         }
     }
-    private async void RecordButton_Click(object sender, RoutedEventArgs e)
-    {
-        // While recording, the same button opens the stop and pause dialog. Otherwise it loads the
-        // devices and opens the settings flyout used to start a recording.
-        if (_isRecording)
-        {
-            var dialog = new ContentDialog
-            {
-                Title = "Stop / Pause Recording",
-                Content = "Do you want to stop or pause the current recording? The captured portion will then be uploaded.",
-                PrimaryButtonText = "Stop & Upload",
-                SecondaryButtonText = _isPaused ? "Resume" : "Pause",
-                CloseButtonText = "Cancel",
-                DefaultButton = ContentDialogButton.Primary,
-                XamlRoot = XamlRoot
-            };
-
-            var result = await dialog.ShowAsync();
-            if (result == ContentDialogResult.Primary)
-            {
-                if (_recorder != null)
-                {
-                    await _recorder.StopAsync();
-                }
-            }
-            else if (result == ContentDialogResult.Secondary)
-            {
-                if (_recorder != null)
-                {
-                    // The flag is flipped first so the recorder, the button text and the icon all
-                    // follow the new state. The event is signalled on both pause and resume.
-                    _isPaused = !_isPaused;
-                    _recorder.IsPaused = _isPaused;
-                    _pauseEvent.Set();
-                    if (_isPaused)
-                    {
-                        RecordButton.Content = "Resume Recording";
-                        if (_pauseIcon != null) _pauseIcon.Visibility = Visibility.Visible;
-                    }
-                    else
-                    {
-                        RecordButton.Content = "Pause Recording";
-                        if (_pauseIcon != null) _pauseIcon.Visibility = Visibility.Collapsed;
-                    }
-                }
-            }
-        }
-        else
-        {
-            _ = LoadRecordDevicesAsync();
-            RecordSettingsFlyout.ShowAt(RecordSettingsButton);
-        }
-    }
-
     /// <summary>
     /// The recording is a temp file: the finally deletes it after the upload, whether the upload
     /// succeeded, failed or threw. Errors from the delete are ignored.
@@ -375,10 +321,10 @@ public sealed partial class FileManagerPage : Page
             // never stays over an error message.
             HideProgress();
 
-            if (result != null)
+            if (result.success)
             {
                 await LoadFilesAsync();
-                RefreshStorageInfo();
+                await LoadStorageUsageAsync();
             }
             else
             {
@@ -403,11 +349,13 @@ public sealed partial class FileManagerPage : Page
 
     private void StorageLocationComboBox_SelectionChanged(object sender, SelectionChangedEventArgs e)
     {
+        // Uploads go to the chosen location from now on.
+        _apiService!.StorageLocation = (StorageLocationComboBox.SelectedItem as ComboBoxItem)?.Tag as string;
     }
 
     private async void RecordSettingsFlyout_Opening(object? sender, object e)
     {
-        await LoadRecordDevicesAsync();
+        await RefreshAudioDevicesAsync();
         // The preview starts only when both a microphone and a system audio device are listed.
         if (MicrophoneComboBox.Items.Count == 0 || SystemAudioComboBox.Items.Count == 0)
         {

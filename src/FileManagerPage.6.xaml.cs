@@ -19,9 +19,6 @@ using Microsoft.UI.Xaml.Media.Animation;
 using Microsoft.UI.Xaml.Navigation;
 using Talrevel.Models;
 using Talrevel.Services;
-using Talrevel.Helpers;
-using Talrevel.Services.VirtualDrive;
-using Talrevel.ViewModels;
 using WinRT.Interop;
 
 namespace Talrevel.Views {
@@ -98,80 +95,6 @@ namespace Talrevel.Views {
         private async void DonateButton_Click(object sender, RoutedEventArgs e)
         {
             await Windows.System.Launcher.LaunchUriAsync(new Uri(_apiService.ServerUrl + "donation.php"));
-        }
-
-        private async void DiscordButton_Click(object sender, RoutedEventArgs e)
-        {
-            await Windows.System.Launcher.LaunchUriAsync(new Uri("https://chat.example/invite"));
-        }
-
-        /// <summary>
-        /// Saves a file to a place picked by the user, showing progress in the page panel with a
-        /// cancel button wired to _downloadCts.
-        /// </summary>
-        private async Task DownloadFileAsync(FileItem item)
-        {
-            try
-            {
-                var picker = new FileSavePicker();
-                picker.SuggestedStartLocation = PickerLocationId.Downloads;
-                picker.SuggestedFileName = item.Name;
-                // Offers only the item's own extension; a name with no extension gives an empty
-                // entry in the list.
-                picker.FileTypeChoices.Add("All Files", new List<string> { Path.GetExtension(item.Name) });
-
-                var window = ((App)Application.Current).MainWindow;
-                var hWnd = WindowNative.GetWindowHandle(window);
-                // A picker in a desktop WinUI 3 app has to be bound to the main window handle,
-                // otherwise showing it fails.
-                InitializeWithWindow.Initialize(picker, hWnd);
-
-                var pickedFile = await picker.PickSaveFileAsync();
-                // A null file means the user closed the picker, so nothing is downloaded.
-                if (pickedFile != null)
-                {
-                    DownloadProgressPanel.Visibility = Visibility.Visible;
-                    DownloadStatusText.Text = $"Downloading {item.Name}...";
-                    DownloadProgressBar.Value = 0;
-                    CancelDownloadButton.IsEnabled = true;
-
-                    var progress = new Progress<double>(p => DownloadProgressBar.Value = p);
-                    var statusProgress = new Progress<string>(s => DownloadStatusText.Text = s);
-
-                    // Kept in a field so the cancel button can reach it while the download runs;
-                    // the finally block disposes and clears it.
-                    _downloadCts = new CancellationTokenSource();
-
-                    try
-                    {
-                        // The output stream is closed before a cancel removes the file, so the
-                        // delete does not hit an open handle.
-                        using (var outStream = await pickedFile.OpenStreamForWriteAsync())
-                        {
-                            await _apiService.DownloadFileAsync(item.Id, outStream, progress, statusProgress, _downloadCts.Token);
-                        }
-                    }
-                    catch (OperationCanceledException)
-                    {
-                        DownloadStatusText.Text = "Download canceled.";
-                        // A cancelled download leaves a partial file; removing it is best effort
-                        // and any error is ignored.
-                        try { await pickedFile.DeleteAsync(); } catch { }
-                    }
-                    finally
-                    {
-                        DownloadProgressPanel.Visibility = Visibility.Collapsed;
-                        _downloadCts?.Dispose();
-                        _downloadCts = null;
-                    }
-                }
-            }
-            catch (Exception ex)
-            {
-                DownloadProgressPanel.Visibility = Visibility.Collapsed;
-                var dialog = new ContentDialog { Title = "Download Error", Content = ex.Message, CloseButtonText = "OK", XamlRoot = this.XamlRoot };
-                await dialog.ShowAsync();
-            }
         }
 
         /// <summary>

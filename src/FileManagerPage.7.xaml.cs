@@ -15,13 +15,6 @@ namespace Talrevel.Views
 {
     public sealed partial class FileManagerPage : Page
     {
-        // Recording state
-        private bool _isRecording = false;
-        private ScreenRecorder _screenRecorder;
-        private Task _recordingTask;
-        private string _selectedMicId = "NONE";
-        private string _selectedSysAudioId = "NONE";
-
         private async void RecordButton_Click(object sender, RoutedEventArgs e)
         {
             if (!_isRecording)
@@ -142,6 +135,8 @@ namespace Talrevel.Views
                     {
                         await _screenRecorder.StartAsync(tempFile);
                     });
+                    // However the recording ends, the page confirms and uploads what was captured.
+                    _ = _recordingTask.ContinueWith(_ => DispatcherQueue.TryEnqueue(() => _ = StopAndUploadScreenRecordingAsync(tempFile, XamlRoot)));
                 }
                 catch (Exception ex)
                 {
@@ -156,9 +151,8 @@ namespace Talrevel.Views
             }
             else
             {
-                // Stop Recording
-                _isRecording = false;
-
+                // Stop Recording; StopAndUploadScreenRecordingAsync, reached when the recording task
+                // ends, clears _isRecording.
                 try
                 {
                     if (_screenRecorder != null)
@@ -183,12 +177,12 @@ namespace Talrevel.Views
 
         private void RefreshAudioDevices_Click(object sender, object e)
         {
-            // Not awaited; RefreshAudioDevicesAsync is async void and catches its own exceptions,
-            // so the click handler returns right away.
-            RefreshAudioDevicesAsync();
+            // Not awaited; RefreshAudioDevicesAsync catches its own exceptions, so the click handler
+            // returns right away.
+            _ = RefreshAudioDevicesAsync();
         }
 
-        private async void RefreshAudioDevicesAsync()
+        private async Task RefreshAudioDevicesAsync()
         {
             try
             {

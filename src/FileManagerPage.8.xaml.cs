@@ -161,15 +161,10 @@ public sealed partial class FileManagerPage : Page
                     var btn = s as Button;
                     if (btn?.Tag is SharedFile f)
                     {
-                         var success = await _apiService.AcceptSharedFileAsync(f.Id);
-                         // On failure nothing is shown and the dialog stays open.
-                         if (success)
-                         {
-                             // The list dialog is hidden before the confirmation opens, because
-                             // only one ContentDialog can be open at a time.
-                             dialog.Hide();
-                             await new ContentDialog { Title = "Success", Content = "File accepted!", CloseButtonText = "OK", XamlRoot = this.XamlRoot }.ShowAsync();
-                         }
+                         // The list dialog is hidden before the folder choice opens, because
+                         // only one ContentDialog can be open at a time.
+                         dialog.Hide();
+                         await SelectFolderAndAcceptAsync(f);
                     }
                 };
 

@@ -127,7 +127,7 @@ namespace Talrevel.Views
 
                         // The same list the Add Folder handler fills is passed here, so it holds
                         // every folder added while the dialog was open.
-                        await _syncService.SyncFoldersAsync(null, customFolders);
+                        await _syncService.SyncFoldersAsync(new[] { cbDesktop, cbDocuments, cbPictures, cbDownloads }.Where(cb => cb.IsChecked == true).Select(cb => (string)cb.Content), customFolders);
                         ContentDialog successDialog = new ContentDialog
                         {
                             Title = "Sync Success",
@@ -185,91 +185,6 @@ namespace Talrevel.Views
             if (result == ContentDialogResult.Primary)
             {
                 await _updateService.PerformUpdateAsync(this.XamlRoot);
-            }
-        }
-
-        private async void UploadButton_Click(object sender, RoutedEventArgs e)
-        {
-            Windows.Storage.Pickers.FileOpenPicker openPicker = new Windows.Storage.Pickers.FileOpenPicker();
-            openPicker.ViewMode = Windows.Storage.Pickers.PickerViewMode.List;
-            openPicker.SuggestedStartLocation = Windows.Storage.Pickers.PickerLocationId.DocumentsLibrary;
-            openPicker.FileTypeFilter.Add("*");
-
-            // This binds the picker to the main window, as with the folder picker in the sync
-            // dialog.
-            var hwnd = WinRT.Interop.WindowNative.GetWindowHandle(((App)Application.Current).MainWindow);
-            WinRT.Interop.InitializeWithWindow.Initialize(openPicker, hwnd);
-
-            StorageFile? file = await openPicker.PickSingleFileAsync();
-            // A dismissed picker returns null, which leaves the page as it is.
-            if (file is not null)
-            {
-                // This fixed mode string is passed through unchanged on every upload.
-                string mode = "auto";
-
-                UploadProgressPanel.Visibility = Visibility.Visible;
-                UploadStatusText.Text = $"Uploading {file.Name}...";
-                UploadProgressBar.IsIndeterminate = false;
-                UploadProgressBar.Value = 0;
-                CancelUploadButton.IsEnabled = true;
-
-                // Progress<T> is created on the UI thread and captures its context, so these
-                // callbacks run on the UI thread and can touch controls directly. Reported values
-                // go straight into the bar's Value.
-                Progress<double> progress = new Progress<double>(p => UploadProgressBar.Value = p);
-                Progress<string> status = new Progress<string>(s => UploadStatusText.Text = s);
-
-                // A new token source is made for each upload. The finally block disposes it and
-                // sets the field to null, so nothing can cancel a token after its upload has
-                // ended.
-                _uploadCts = new CancellationTokenSource();
-
-                try
-                {
-                    (bool Success, string Message) result = await _apiService.UploadFileAsync(file.Path, _currentFolderId, mode, progress, status, _uploadCts.Token);
-
-                    // The file list and storage usage are reloaded only after a successful upload.
-                    // A failed result only shows its message.
-                    if (result.Success)
-                    {
-                        await LoadFilesAsync();
-                        await LoadStorageUsageAsync();
-                    }
-                    else
-                    {
-                        ContentDialog errorDialog = new ContentDialog
-                        {
-                            Title = "Upload Failed",
-                            Content = result.Message,
-                            CloseButtonText = "OK",
-                            XamlRoot = this.XamlRoot
-                        };
-                        await errorDialog.ShowAsync();
-                    }
-                }
-                catch (OperationCanceledException)
-                {
-                    UploadStatusText.Text = "Upload canceled.";
-                }
-                catch (Exception ex)
-                {
-                    ContentDialog errorDialog = new ContentDialog
-                    {
-                        Title = "Upload Error",
-                        Content = ex.Message,
-                        CloseButtonText = "OK",
-                        XamlRoot = this.XamlRoot
-                    };
-                    await errorDialog.ShowAsync();
-                }
-                finally
-                {
-                    // This runs on every path, success, failure or cancel, so the progress panel
-                    // always hides once the call returns.
-                    UploadProgressPanel.Visibility = Visibility.Collapsed;
-                    _uploadCts?.Dispose();
-                    _uploadCts = null;
-                }
             }
         }
     }

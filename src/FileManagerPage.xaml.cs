@@ -40,6 +40,7 @@ public sealed partial class FileManagerPage : Microsoft.UI.Xaml.Controls.Page
 
     private System.Threading.CancellationTokenSource? _downloadCts;
     private System.Threading.CancellationTokenSource? _uploadCts;
+    private bool _isInitializing;
 
     public FileManagerPage()
     {
@@ -221,8 +222,9 @@ public sealed partial class FileManagerPage : Microsoft.UI.Xaml.Controls.Page
         }
     }
 
-    private async void UpdateButton_Click(object sender, RoutedEventArgs e)
+    private void UpdateButton_Click(object sender, RoutedEventArgs e)
     {
+        ShowUpdateDialog();
     }
 
     private async Task CheckSharedFilesAsync()
@@ -326,7 +328,8 @@ public sealed partial class FileManagerPage : Microsoft.UI.Xaml.Controls.Page
                 else
                 {
                     // External apps don't work with virtual drives, copy to a writable temp directory
-                    var localTempFile = await tempFile.CopyAsync(Windows.Storage.ApplicationData.Current.TemporaryFolder, tempFile.Name, Windows.Storage.NameCollisionOption.ReplaceExisting);
+                    // (the process's: an unpackaged app has no ApplicationData temp folder)
+                    var localTempFile = await tempFile.CopyAsync(await StorageFolder.GetFolderFromPathAsync(Path.GetTempPath()), tempFile.Name, Windows.Storage.NameCollisionOption.ReplaceExisting);
                     var launcher = Windows.System.Launcher.LaunchFileAsync(localTempFile).AsTask();
                 }
             }
@@ -476,11 +479,6 @@ public sealed partial class FileManagerPage : Microsoft.UI.Xaml.Controls.Page
         }
     }
 
-    private async void SyncButton_Click(object sender, RoutedEventArgs e)
-    {
-        
-    }
-
     private bool GetSyncSetting(string key)
     {
         try
@@ -580,10 +578,6 @@ public sealed partial class FileManagerPage : Microsoft.UI.Xaml.Controls.Page
     private void RefreshStorageButton_Click(object sender, RoutedEventArgs e)
     {
         _ = LoadStorageUsageAsync();
-    }
-
-    private async void DonateButton_Click(object sender, RoutedEventArgs e)
-    {
     }
 
     private async void DiscordButton_Click(object sender, RoutedEventArgs e)
@@ -709,7 +703,7 @@ public sealed partial class FileManagerPage : Microsoft.UI.Xaml.Controls.Page
                 DownloadStatusText.Text = "Starting download: " + item.Name;
                 CancelDownloadButton.IsEnabled = true;
 
-                var httpProgress = new Progress<double>(val => DownloadProgressBar.Value = val * 100);
+                IProgress<double> httpProgress = new Progress<double>(val => DownloadProgressBar.Value = val * 100);
                 var statusProgress = new Progress<string>(status => DownloadStatusText.Text = status);
 
                 // Returning here still runs the finally block, so the download source is disposed
@@ -788,14 +782,54 @@ public sealed partial class FileManagerPage : Microsoft.UI.Xaml.Controls.Page
 
     private async void NewFolderButton_Click(object sender, RoutedEventArgs e)
     {
-        
+        var nameBox = new TextBox { PlaceholderText = "Folder name", Width = 300 };
+        var dialog = new ContentDialog
+        {
+            Title = "New Folder",
+            Content = nameBox,
+            PrimaryButtonText = "Create",
+            CloseButtonText = "Cancel",
+            DefaultButton = ContentDialogButton.Primary,
+            XamlRoot = XamlRoot
+        };
+
+        if (await dialog.ShowAsync() == ContentDialogResult.Primary && !string.IsNullOrWhiteSpace(nameBox.Text))
+        {
+            if (await _apiService!.CreateFolderAsync(nameBox.Text.Trim(), _currentFolderId))
+            {
+                await LoadFilesAsync();
+            }
+            else
+            {
+                await ShowDialogAsync("Error", $"Could not create the folder '{nameBox.Text.Trim()}'.");
+            }
+        }
+    }
+
+    private async Task ShowDialogAsync(string title, string message)
+    {
+        await new ContentDialog { Title = title, Content = message, CloseButtonText = "OK", XamlRoot = XamlRoot }.ShowAsync();
+    }
+
+    /// <summary>Shows a long-running step in the upload panel, with an indeterminate bar.</summary>
+    private void ShowProgress(string title, string message)
+    {
+        UploadStatusText.Text = $"{title}: {message}";
+        UploadProgressBar.IsIndeterminate = true;
+        UploadProgressPanel.Visibility = Visibility.Visible;
+    }
+
+    private void HideProgress()
+    {
+        UploadProgressPanel.Visibility = Visibility.Collapsed;
+        UploadProgressBar.IsIndeterminate = false;
     }
 
     private void ShareButton_Click(object sender, RoutedEventArgs e)
     {
         if (sender is Button button && button.DataContext is FileItem item)
         {
-            _ = ShareFileFlowAsync(item);
+            _ = ShareFileInternalAsync(item);
         }
     }
 

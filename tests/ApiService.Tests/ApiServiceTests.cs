@@ -202,6 +202,30 @@ public class ApiServiceTests : IAsyncLifetime
         Assert.Equal(copy!.Id, Assert.Single(await bob.GetFilesAsync(plans.Id)).Id);
     }
 
+    [Fact]
+    public async Task SyncCopiesAFolderTreeIntoSyncAndReplacesChangedFiles()
+    {
+        var api = await SignInAsync("alice");
+        var local = Directory.CreateDirectory(Path.Combine(_data, "Projects")).FullName;
+        Directory.CreateDirectory(Path.Combine(local, "Sub"));
+        File.WriteAllText(Path.Combine(local, "a.txt"), "one");
+        File.WriteAllText(Path.Combine(local, "Sub", "b.txt"), "two");
+        var sync = new SyncService(api);
+
+        await sync.SyncFoldersAsync(null, new[] { local });
+        File.WriteAllText(Path.Combine(local, "a.txt"), "changed");
+        await sync.SyncFoldersAsync(null, new[] { local });
+
+        var syncFolder = Assert.Single(await api.GetFilesAsync());
+        Assert.Equal("Sync", syncFolder.Name);
+        var projects = Assert.Single(await api.GetFilesAsync(syncFolder.Id));
+        Assert.Equal("Projects", projects.Name);
+        var items = await api.GetFilesAsync(projects.Id);
+        Assert.Equal(new[] { "Sub", "a.txt" }, items.Select(i => i.Name));
+        Assert.Equal(7, items[1].Size);
+        Assert.Equal("b.txt", Assert.Single(await api.GetFilesAsync(items[0].Id)).Name);
+    }
+
     /// <summary>Reports on the calling thread, so the list is complete when the upload returns.</summary>
     private sealed class SyncProgress(Action<double> report) : IProgress<double>
     {

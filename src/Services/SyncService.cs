@@ -1,0 +1,66 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+
+namespace Talrevel.Services;
+
+/// <summary>Copies local folders, with all they hold, into the server's 'Sync' folder.</summary>
+public class SyncService
+{
+    private readonly ApiService _api;
+
+    public SyncService(ApiService api)
+    {
+        _api = api;
+    }
+
+    /// <summary>
+    /// Uploads each known folder (Desktop, Documents, Pictures, Downloads) and each custom folder
+    /// path into a folder of the same name under 'Sync' at the server's root, made where missing.
+    /// A file already there with the same size is skipped, another one of that name is replaced.
+    /// Throws at the first file the server refuses.
+    /// </summary>
+    public async Task SyncFoldersAsync(IEnumerable<string>? knownFolders, IEnumerable<string> customFolders)
+    {
+        int syncId = await FolderAsync(null, "Sync");
+        foreach (var local in (knownFolders ?? Enumerable.Empty<string>()).Select(KnownFolderPath).Concat(customFolders))
+        {
+            await SyncFolderAsync(local, await FolderAsync(syncId, Path.GetFileName(local.TrimEnd(Path.DirectorySeparatorChar))));
+        }
+    }
+
+    private static string KnownFolderPath(string name) => name switch
+    {
+        "Desktop" => Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory),
+        "Documents" => Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments),
+        "Pictures" => Environment.GetFolderPath(Environment.SpecialFolder.MyPictures),
+        "Downloads" => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads"),
+        _ => throw new ArgumentException($"'{name}' is not a known folder.")
+    };
+
+    private async Task SyncFolderAsync(string local, int remoteId)
+    {
+        var remote = await _api.GetFilesAsync(remoteId);
+        foreach (var file in new DirectoryInfo(local).EnumerateFiles())
+        {
+            if (remote.Any(r => !r.IsFolderBool && r.Name == file.Name && r.Size == file.Length)) continue;
+            var (success, message) = await _api.UploadFileAsync(file.FullName, remoteId, true);
+            if (!success) throw new IOException($"{file.FullName}: {message}");
+        }
+        foreach (var folder in Directory.EnumerateDirectories(local))
+        {
+            await SyncFolderAsync(folder, await FolderAsync(remoteId, Path.GetFileName(folder)));
+        }
+    }
+
+    /// <summary>The id of the folder of that name in a parent (null: the root), made when missing.</summary>
+    private async Task<int> FolderAsync(int? parentId, string name)
+    {
+        var existing = (await _api.GetFilesAsync(parentId)).FirstOrDefault(f => f.IsFolderBool && f.Name == name);
+        if (existing != null) return existing.Id;
+        if (!await _api.CreateFolderAsync(name, parentId)) throw new IOException($"The folder '{name}' could not be made on the server.");
+        return (await _api.GetFilesAsync(parentId)).First(f => f.IsFolderBool && f.Name == name).Id;
+    }
+}
