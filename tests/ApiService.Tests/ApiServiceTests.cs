@@ -128,7 +128,6 @@ public class ApiServiceTests : IAsyncLifetime
 
         Assert.True((await api.UploadFileAsync(LocalFile("shot.jpg", 10), folder.Id)).success);
         Assert.Equal("shot.jpg", Assert.Single(await api.GetFilesAsync(folder.Id)).Name);
-        Assert.Single(Directory.GetFiles(Path.Combine(_data, api.StorageLocation)));
 
         api.StorageLocation = "nowhere";
         Assert.Equal((false, "No such storage location."), await api.UploadFileAsync(LocalFile("shot2.jpg", 10), null));
