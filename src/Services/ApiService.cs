@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Http.Headers;
@@ -76,6 +77,15 @@ public class ApiService
     public async Task<bool> CreateFolderAsync(string name, int? parentId)
     {
         return (await _http.PostAsJsonAsync("api/folders", new { name, parentId }, Json)).IsSuccessStatusCode;
+    }
+
+    /// <summary>The id of the folder of that name in a parent (null: the root), made when missing.</summary>
+    public async Task<int> EnsureFolderAsync(int? parentId, string name)
+    {
+        var existing = (await GetFilesAsync(parentId)).FirstOrDefault(f => f.IsFolderBool && f.Name == name);
+        if (existing != null) return existing.Id;
+        if (!await CreateFolderAsync(name, parentId)) throw new IOException($"The folder '{name}' could not be made on the server.");
+        return (await GetFilesAsync(parentId)).First(f => f.IsFolderBool && f.Name == name).Id;
     }
 
     public async Task<bool> RenameFileAsync(int fileId, string newName)

@@ -24,10 +24,10 @@ public class SyncService
     /// </summary>
     public async Task SyncFoldersAsync(IEnumerable<string>? knownFolders, IEnumerable<string> customFolders)
     {
-        int syncId = await FolderAsync(null, "Sync");
+        int syncId = await _api.EnsureFolderAsync(null, "Sync");
         foreach (var local in (knownFolders ?? Enumerable.Empty<string>()).Select(KnownFolderPath).Concat(customFolders))
         {
-            await SyncFolderAsync(local, await FolderAsync(syncId, Path.GetFileName(local.TrimEnd(Path.DirectorySeparatorChar))));
+            await SyncFolderAsync(local, await _api.EnsureFolderAsync(syncId, Path.GetFileName(local.TrimEnd(Path.DirectorySeparatorChar))));
         }
     }
 
@@ -51,16 +51,7 @@ public class SyncService
         }
         foreach (var folder in Directory.EnumerateDirectories(local))
         {
-            await SyncFolderAsync(folder, await FolderAsync(remoteId, Path.GetFileName(folder)));
+            await SyncFolderAsync(folder, await _api.EnsureFolderAsync(remoteId, Path.GetFileName(folder)));
         }
-    }
-
-    /// <summary>The id of the folder of that name in a parent (null: the root), made when missing.</summary>
-    private async Task<int> FolderAsync(int? parentId, string name)
-    {
-        var existing = (await _api.GetFilesAsync(parentId)).FirstOrDefault(f => f.IsFolderBool && f.Name == name);
-        if (existing != null) return existing.Id;
-        if (!await _api.CreateFolderAsync(name, parentId)) throw new IOException($"The folder '{name}' could not be made on the server.");
-        return (await _api.GetFilesAsync(parentId)).First(f => f.IsFolderBool && f.Name == name).Id;
     }
 }

@@ -161,11 +161,12 @@ public class VirtualDriveService
         var parts = Path.GetRelativePath(_root, path).Split(Path.DirectorySeparatorChar);
         foreach (var name in parts[..^1])
         {
-            var folder = (await _api.GetFilesAsync(folderId)).FirstOrDefault(f => f.IsFolderBool && f.Name == name);
-            if (folder == null && createFolders && await _api.CreateFolderAsync(name, folderId))
+            if (createFolders)
             {
-                folder = (await _api.GetFilesAsync(folderId)).First(f => f.IsFolderBool && f.Name == name);
+                folderId = await _api.EnsureFolderAsync(folderId, name);
+                continue;
             }
+            var folder = (await _api.GetFilesAsync(folderId)).FirstOrDefault(f => f.IsFolderBool && f.Name == name);
             if (folder == null) return (null, null);
             folderId = folder.Id;
         }
