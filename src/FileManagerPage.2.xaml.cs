@@ -240,7 +240,7 @@ public sealed partial class FileManagerPage : Page
         // Drops from outside the app leave the list empty and do nothing here.
         if (target != null && target.IsFolderBool && _draggedItems.Count > 0)
         {
-            foreach (var fileToMove in _draggedItems)
+            foreach (var fileToMove in _draggedItems.ToArray())
             {
                 // An item is never moved into itself; other items are moved one after another.
                 if (fileToMove.Id != target.Id)

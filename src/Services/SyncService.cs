@@ -20,6 +20,7 @@ public class SyncService
     /// Uploads each known folder (Desktop, Documents, Pictures, Downloads) and each custom folder
     /// path into a folder of the same name under 'Sync' at the server's root, made where missing.
     /// A file already there with the same size is skipped, another one of that name is replaced.
+    /// Hidden, system and inaccessible entries (Documents' "My Music" junction) are left out.
     /// Throws at the first file the server refuses.
     /// </summary>
     public async Task SyncFoldersAsync(IEnumerable<string>? knownFolders, IEnumerable<string> customFolders)
@@ -43,13 +44,13 @@ public class SyncService
     private async Task SyncFolderAsync(string local, int remoteId)
     {
         var remote = await _api.GetFilesAsync(remoteId);
-        foreach (var file in new DirectoryInfo(local).EnumerateFiles())
+        foreach (var file in new DirectoryInfo(local).EnumerateFiles("*", new EnumerationOptions()))
         {
             if (remote.Any(r => !r.IsFolderBool && r.Name == file.Name && r.Size == file.Length)) continue;
             var (success, message) = await _api.UploadFileAsync(file.FullName, remoteId, true);
             if (!success) throw new IOException($"{file.FullName}: {message}");
         }
-        foreach (var folder in Directory.EnumerateDirectories(local))
+        foreach (var folder in Directory.EnumerateDirectories(local, "*", new EnumerationOptions()))
         {
             await SyncFolderAsync(folder, await _api.EnsureFolderAsync(remoteId, Path.GetFileName(folder)));
         }

@@ -2,11 +2,13 @@
 // cannot be had). It answers exactly ApiService's calls with real state: accounts from settings.json
 // (registration happens on the maker's site, which this does not rebuild), folders and files kept in
 // memory with the files' bytes on disk, shares with optional passwords, storage used against each
-// account's quota, the donation total and the latest client version.
+// account's quota, the donation total and the latest client version, and a plain page where the
+// client's Donate link leads (the maker's payment service is not rebuilt).
 //
 // Start: dotnet run --project stubs/StorageServer -- --urls http://127.0.0.1:5080 [--data <folder>]
 using System.Security.Cryptography;
 using System.Text.Json;
+using Microsoft.AspNetCore.Http.Features;
 
 namespace StorageServer;
 
@@ -45,6 +47,9 @@ public static class Server
     public static WebApplication Create(string[] args)
     {
         var builder = WebApplication.CreateBuilder(args);
+        // Uploads are limited by each account's quota only, not by a request or form size.
+        builder.WebHost.ConfigureKestrel(kestrel => kestrel.Limits.MaxRequestBodySize = null);
+        builder.Services.Configure<FormOptions>(form => form.MultipartBodyLengthLimit = long.MaxValue);
         var app = builder.Build();
         var json = new JsonSerializerOptions(JsonSerializerDefaults.Web);
         var settings = JsonSerializer.Deserialize<Settings>(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "settings.json")), json)!;
@@ -131,6 +136,10 @@ public static class Server
             name == settings.UpdateFile && File.Exists(Path.Combine(store.DataFolder, name))
                 ? Results.File(Path.Combine(store.DataFolder, name), "application/octet-stream", name)
                 : Results.NotFound());
+        // Donations go to the maker's payment service, which this stand-in does not rebuild.
+        app.MapGet("/donation.php", () => Results.Content(
+            "<html><body><h1>Donate</h1><p>Donations are taken by the maker's payment service, which this stand-in does not rebuild: it takes nothing.</p></body></html>",
+            "text/html"));
         return app;
     }
 

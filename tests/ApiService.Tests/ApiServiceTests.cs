@@ -89,8 +89,9 @@ public class ApiServiceTests : IAsyncLifetime
     [Fact]
     public async Task UploadThenDownloadTheSameBytesWithProgress()
     {
+        // Larger than the 30,000,000 bytes a server takes by default: a screen recording often is.
         var api = await SignInAsync("alice");
-        var path = LocalFile("photo.jpg", 300_000);
+        var path = LocalFile("recording.mp4", 40_000_000);
         var reported = new List<double>();
 
         var result = await api.UploadFileAsync(path, null, progress: new SyncProgress(reported.Add));
@@ -99,7 +100,7 @@ public class ApiServiceTests : IAsyncLifetime
         Assert.True(reported.Count > 1);
         Assert.Equal(1.0, reported[^1]);
         var item = Assert.Single(await api.GetFilesAsync());
-        Assert.Equal(("photo.jpg", "292.97 KB"), (item.Name, item.DisplaySize));
+        Assert.Equal(("recording.mp4", "38.15 MB"), (item.Name, item.DisplaySize));
         using var download = new MemoryStream();
         await (await api.DownloadFileStreamAsync(item.Id)).CopyToAsync(download);
         Assert.Equal(File.ReadAllBytes(path), download.ToArray());
@@ -207,6 +208,9 @@ public class ApiServiceTests : IAsyncLifetime
         var api = await SignInAsync("alice");
         var local = Directory.CreateDirectory(Path.Combine(_data, "Projects")).FullName;
         Directory.CreateDirectory(Path.Combine(local, "Sub"));
+        // Hidden, as Documents' "My Music" junction is on Windows: it is left out.
+        Directory.CreateDirectory(Path.Combine(local, ".hidden"));
+        File.WriteAllText(Path.Combine(local, ".hidden", "c.txt"), "three");
         File.WriteAllText(Path.Combine(local, "a.txt"), "one");
         File.WriteAllText(Path.Combine(local, "Sub", "b.txt"), "two");
         var sync = new SyncService(api);
