@@ -13,9 +13,10 @@ namespace TalreVel.Tests
     {
         private readonly HomeController _controller = new HomeController();
 
-        private static string MakeImage(ImageFormat format, string extension)
+        /// <summary>Writes an image in the site's folder (here the tests' own), or in the folder given.</summary>
+        private static string MakeImage(ImageFormat format, string extension, string folder = null)
         {
-            var path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + extension);
+            var path = Path.Combine(folder ?? AppDomain.CurrentDomain.BaseDirectory, Guid.NewGuid() + extension);
             using (var bitmap = new Bitmap(1200, 800))
             {
                 using (var graphics = Graphics.FromImage(bitmap))
@@ -28,7 +29,7 @@ namespace TalreVel.Tests
             return path;
         }
 
-        private static readonly string Missing = Path.Combine(Path.GetTempPath(), "no-such-image.png");
+        private static readonly string Missing = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "no-such-image.png");
 
         private static string Answer(ActionResult result)
         {
@@ -92,6 +93,16 @@ namespace TalreVel.Tests
         {
             Assert.Throws<FileNotFoundException>(() => _controller.GetPathThumbImage(Missing));
             Assert.Throws<FileNotFoundException>(() => _controller.GetPathImageResize(Missing, 10, 10));
+        }
+
+        [Fact]
+        public void ImagesOutsideTheSiteAreRefused()
+        {
+            var outside = MakeImage(ImageFormat.Png, ".png", Path.GetTempPath());
+
+            Assert.Equal(string.Empty, Answer(_controller.GetPathImage(outside)));
+            Assert.Throws<UnauthorizedAccessException>(() => _controller.GetPathThumbImage(outside));
+            Assert.Throws<UnauthorizedAccessException>(() => _controller.GetPathImageResize(outside, 10, 10));
         }
     }
 }

@@ -44,9 +44,10 @@ namespace TalreVel.Controllers
             {
                 Directory.CreateDirectory(path);
             }
+            Bitmap bitImage = null;
             try
             {
-                Bitmap bitImage = (Bitmap)Bitmap.FromFile(fileName);
+                bitImage = (Bitmap)Bitmap.FromFile(SitePath(fileName));
                 var fileNameUpdate = idFolder + ".webp";
                 string saveLocationNew = System.IO.Path.Combine(path, fileNameUpdate);
                 using (WebP webPWriter = new WebP())
@@ -62,6 +63,7 @@ namespace TalreVel.Controllers
             }
             catch (Exception ex)
             {
+                bitImage?.Dispose();
                 return Json(string.Empty, JsonRequestBehavior.AllowGet);
             }
         }
@@ -85,6 +87,7 @@ namespace TalreVel.Controllers
             string fileNameResultThumb2 = path + "/" + Guid.NewGuid().ToString() + ".jpg";
             string fileNameResultThumb3 = path + "/" + Guid.NewGuid().ToString() + ".jpg";
 
+            fileName = SitePath(fileName);
             var job = new ImageJob(fileName, fileNameResultThumb1, new ResizeSettings("width=260" + ";height=236" + ";format=jpg;mode=crop;quality=60;scale=both"));
             job.Build();
 
@@ -97,10 +100,11 @@ namespace TalreVel.Controllers
 
 
             byte[] result;
+            Bitmap bitImage = null;
             try
             {
                 string ResultString = string.Empty;
-                Bitmap bitImage = (Bitmap)Bitmap.FromFile(fileNameResultThumb1);
+                bitImage = (Bitmap)Bitmap.FromFile(fileNameResultThumb1);
                 var fileNameUpdate = Guid.NewGuid().ToString() + ".webp";
                 string saveLocationNew = System.IO.Path.Combine(path, fileNameUpdate);
                 using (WebP webPWriter = new WebP())
@@ -150,6 +154,10 @@ namespace TalreVel.Controllers
             }
             catch (Exception ex)
             {
+                bitImage?.Dispose();
+                System.IO.File.Delete(fileNameResultThumb1);
+                System.IO.File.Delete(fileNameResultThumb2);
+                System.IO.File.Delete(fileNameResultThumb3);
                 return Json(string.Empty, JsonRequestBehavior.AllowGet);
             }
         }
@@ -170,11 +178,13 @@ namespace TalreVel.Controllers
             }
 
             string fileNameResult = path + Guid.NewGuid().ToString() + ".jpg";
+            fileName = SitePath(fileName);
             var job = new ImageJob(fileName, fileNameResult, new ResizeSettings("width=" + width.ToString() + ";height=" + height.ToString() + ";format=jpg;mode=crop;quality=60;scale=both"));
             job.Build();
+            Bitmap bitImage = null;
             try
             {
-                Bitmap bitImage = (Bitmap)Bitmap.FromFile(fileNameResult);
+                bitImage = (Bitmap)Bitmap.FromFile(fileNameResult);
                 var fileNameUpdate = Guid.NewGuid().ToString() + ".webp";
                 string saveLocationNew = System.IO.Path.Combine(path, fileNameUpdate);
                 using (WebP webPWriter = new WebP())
@@ -192,9 +202,23 @@ namespace TalreVel.Controllers
             }
             catch (Exception ex)
             {
+                bitImage?.Dispose();
+                System.IO.File.Delete(fileNameResult);
                 return Json(string.Empty, JsonRequestBehavior.AllowGet);
             }
         }
 
+        // The full path of fileName, which must name a file inside the site's folder (by a path
+        // relative to it, or a full one); a path outside it is refused.
+        private static string SitePath(string fileName)
+        {
+            string site = Path.GetFullPath(AppDomain.CurrentDomain.BaseDirectory).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+            string fullName = Path.GetFullPath(Path.Combine(site, fileName.Replace('\\', '/')));
+            if (!fullName.StartsWith(site, StringComparison.OrdinalIgnoreCase))
+            {
+                throw new UnauthorizedAccessException("The file is outside the site: " + fileName);
+            }
+            return fullName;
+        }
     }
 }
