@@ -68,7 +68,7 @@ public sealed partial class FileManagerPage
                 var successDialog = new ContentDialog
                 {
                     Title = "Upload Complete",
-                    Content = "Your recording has been uploaded to 'Screen Recorder'.",
+                    Content = recordingsFolderId != null ? "Your recording has been uploaded to 'Screen Recorder'." : "Your recording has been uploaded to the root folder.",
                     CloseButtonText = "OK",
                     XamlRoot = this.XamlRoot
                 };
@@ -133,9 +133,11 @@ public sealed partial class FileManagerPage
 
             UploadProgressPanel.Visibility = Visibility.Collapsed;
             
-            // A successful screenshot upload shows no dialog; only failures are reported.
+            // A successful screenshot upload shows no dialog and deletes the captured temp file;
+            // only failures are reported.
             if (result.success)
             {
+                System.IO.File.Delete(path);
                 if (_currentFolderId == screenshotsFolderId)
                 {
                     await LoadFilesAsync();

@@ -183,7 +183,8 @@ public sealed partial class FileManagerPage : Page
 
     /// <summary>
     /// The deferral keeps the drag data valid across the awaits below and must be completed in the
-    /// finally, or the drop operation never finishes even when an upload throws.
+    /// finally, or the drop operation never finishes even when an upload throws. An upload that
+    /// throws stops the files after it and is shown in a dialog.
     /// </summary>
     private async void FileListView_Drop(object sender, DragEventArgs e)
     {
@@ -202,6 +203,10 @@ public sealed partial class FileManagerPage : Page
                 }
                 // The list reloads once, after the last upload, not once per file.
                 await LoadFilesAsync();
+            }
+            catch (Exception ex)
+            {
+                await ShowDialogAsync("Upload Error", $"Failed to upload the dropped files: {ex.Message}");
             }
             finally
             {
@@ -307,11 +312,12 @@ public sealed partial class FileManagerPage : Page
         }
     }
     /// <summary>
-    /// The recording is a temp file: the finally deletes it after the upload, whether the upload
-    /// succeeded, failed or threw. Errors from the delete are ignored.
+    /// The recording is a temp file: the finally deletes it once the upload succeeded; a failed
+    /// upload keeps it, and the error names where. Errors from the delete are ignored.
     /// </summary>
     private async Task UploadRecordedFileAsync(StorageFile file)
     {
+        bool uploaded = false;
         try
         {
             ShowProgress("Uploading...", "Uploading recording to host...");
@@ -321,6 +327,7 @@ public sealed partial class FileManagerPage : Page
             // never stays over an error message.
             HideProgress();
 
+            uploaded = result.success;
             if (result.success)
             {
                 await LoadFilesAsync();
@@ -328,20 +335,20 @@ public sealed partial class FileManagerPage : Page
             }
             else
             {
-                await ShowDialogAsync("Upload", "Failed to upload recording to host.");
+                await ShowDialogAsync("Upload", $"Failed to upload recording to host. The recording is kept at {file.Path}.");
             }
         }
         catch (Exception ex)
         {
             HideProgress();
             AppLog.Error("UploadRecordedFileAsync threw the following exception:", ex);
-            await ShowDialogAsync("Upload Error", $"Failed to upload recording: {ex.Message}");
+            await ShowDialogAsync("Upload Error", $"Failed to upload recording: {ex.Message}\nThe recording is kept at {file.Path}.");
         }
         finally
         {
             try
             {
-                if (file != null) await file.DeleteAsync();
+                if (file != null && uploaded) await file.DeleteAsync();
             }
             catch { }
         }
@@ -406,6 +413,7 @@ public sealed partial class FileManagerPage : Page
         {
             AppLog.Error("Failed to toggle drive mode:", ex);
             HideProgress();
+            await ShowDialogAsync("Drive", $"Failed to switch the drive mode: {ex.Message}");
         }
     }
 

@@ -47,10 +47,19 @@ public sealed partial class FileManagerPage : Page
         // does not, and one or two characters are ignored.
         if (a.Reason == AutoSuggestionBoxTextChangeReason.UserInput && s.Text.Length > 2)
         {
-            // Each keystroke starts its own search; a slower earlier reply can land after a later
-            // one and overwrite the suggestions with results for older text.
-            var users = await _apiService.SearchUsersAsync(s.Text);
-            s.ItemsSource = users;
+            // Each keystroke starts its own search; a reply for text that has changed since is
+            // dropped, so a slower earlier reply cannot overwrite the suggestions.
+            string text = s.Text;
+            try
+            {
+                var users = await _apiService.SearchUsersAsync(text);
+                s.Description = null;
+                if (s.Text == text) s.ItemsSource = users;
+            }
+            catch (Exception ex)
+            {
+                s.Description = "Search failed: " + ex.Message;
+            }
         }
     }
 

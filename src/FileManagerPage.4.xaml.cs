@@ -83,7 +83,20 @@ namespace Talrevel.Views
             _ = Task.Run(async () =>
             {
                 var progressHandler = new Progress<string>(s => dispatcherQueue.TryEnqueue(() => statusText.Text = s));
-                await _syncService.SyncFoldersAsync(syncDesktop, syncDocuments, syncPictures, syncDownloads, syncCustomFolders, progressHandler);
+                try
+                {
+                    await _syncService.SyncFoldersAsync(syncDesktop, syncDocuments, syncPictures, syncDownloads, syncCustomFolders, progressHandler);
+                }
+                catch (Exception ex)
+                {
+                    // A failed sync is shown in the dialog, whose Sync button can try again.
+                    dispatcherQueue.TryEnqueue(() =>
+                    {
+                        statusText.Text = $"Sync failed: {ex.Message}";
+                        sender.IsPrimaryButtonEnabled = true;
+                    });
+                    return;
+                }
 
                 // Completion work touches controls and reloads page data, so it is queued back to
                 // the UI thread. It is only reached if SyncFoldersAsync returns without throwing.
@@ -173,6 +186,12 @@ namespace Talrevel.Views
             };
             suggestBox.TextChanged += async (s, a) =>
             {
+                // Typing after a choice clears it and disables Share until a user is chosen again.
+                if (a.Reason == AutoSuggestionBoxTextChangeReason.UserInput)
+                {
+                    selectedUser = null;
+                    dialog.IsPrimaryButtonEnabled = false;
+                }
                 // The search only runs on typed input of two or more characters. Programmatic text
                 // changes, such as setting Text on selection, are ignored.
                 if (a.Reason == AutoSuggestionBoxTextChangeReason.UserInput && s.Text.Length >= 2)

@@ -96,14 +96,11 @@ public sealed partial class FileManagerPage : Page
                 XamlRoot = xamlRoot
             }.ShowAsync();
 
-            // Both branches delete the temp file; after an upload it is removed only once the
-            // upload call returns.
+            // Discard deletes the temp file; the upload deletes it once it is on the server and
+            // keeps it when the upload fails.
             if (result == Microsoft.UI.Xaml.Controls.ContentDialogResult.Primary)
             {
-                // If the upload throws, the delete below is skipped and the outer handler shows
-                // the exception.
                 await UploadRecordedFileAsync(tempFile);
-                try { await tempFile.DeleteAsync(); } catch { }
             }
             else
             {
@@ -236,9 +233,11 @@ public sealed partial class FileManagerPage : Page
                     XamlRoot = this.XamlRoot
                 };
 
-                // Choosing Retry does not ask again; the method ends after this dialog whichever
-                // button is pressed.
-                await retryDialog.ShowAsync();
+                // Retry starts the accept over, asking for the folder and the password again.
+                if (await retryDialog.ShowAsync() == ContentDialogResult.Primary)
+                {
+                    await SelectFolderAndAcceptAsync(file);
+                }
             }
             else
             {

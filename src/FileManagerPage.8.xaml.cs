@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Threading.Tasks;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
@@ -31,7 +32,7 @@ public sealed partial class FileManagerPage : Page
         };
 
         // Share stays disabled until a suggestion is chosen. Typing a name alone never enables it,
-        // so selectedUser is never null when Share is pressed.
+        // and typing after a choice clears it, so Share always goes to the user shown.
         dialog.IsPrimaryButtonEnabled = false;
 
         var panel = new StackPanel { Spacing = 10 };
@@ -51,14 +52,28 @@ public sealed partial class FileManagerPage : Page
 
         userBox.TextChanged += async (s, args) =>
         {
+            if (args.Reason == AutoSuggestionBoxTextChangeReason.UserInput)
+            {
+                selectedUser = null;
+                dialog.IsPrimaryButtonEnabled = false;
+            }
             // Searches only on user typing and only from three characters up. Text set by choosing
             // a suggestion does not start another search.
             if (args.Reason == AutoSuggestionBoxTextChangeReason.UserInput && s.Text.Length > 2)
             {
-                // Replies may arrive out of order while the user keeps typing, so an older result
-                // can overwrite a newer list.
-                var results = await _apiService.SearchUsersAsync(s.Text);
-                s.ItemsSource = results;
+                // Replies may arrive out of order while the user keeps typing, so a reply for text
+                // that has changed since is dropped.
+                string text = s.Text;
+                try
+                {
+                    var results = await _apiService.SearchUsersAsync(text);
+                    s.Description = null;
+                    if (s.Text == text) s.ItemsSource = results;
+                }
+                catch (Exception ex)
+                {
+                    s.Description = "Search failed: " + ex.Message;
+                }
             }
         };
         
@@ -66,8 +81,7 @@ public sealed partial class FileManagerPage : Page
         {
             if (args.SelectedItem is User u)
             {
-                // Editing the text after choosing does not clear this value or disable Share, so
-                // the last chosen user is the one shared with.
+                // Editing the text after choosing clears this value and disables Share again.
                 selectedUser = u;
                 dialog.IsPrimaryButtonEnabled = true;
             }
@@ -117,9 +131,17 @@ public sealed partial class FileManagerPage : Page
     // Shared With Me Implementation
     private async void ShowSharedWithMe_Click(object sender, RoutedEventArgs e)
     {
-        // Loaded before the dialog opens. An exception here escapes this async void handler with
-        // no dialog shown.
-        var sharedFiles = await _apiService.GetSharedFilesAsync();
+        // Loaded before the dialog opens; a failure is shown in its place.
+        List<SharedFile> sharedFiles;
+        try
+        {
+            sharedFiles = await _apiService.GetSharedFilesAsync();
+        }
+        catch (Exception ex)
+        {
+            await ShowDialogAsync("Error", $"Failed to load the files shared with you: {ex.Message}");
+            return;
+        }
         
         var dialog = new ContentDialog
         {

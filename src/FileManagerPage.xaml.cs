@@ -310,7 +310,7 @@ public sealed partial class FileManagerPage : Microsoft.UI.Xaml.Controls.Page
                 // viewer.
                 if (ext == ".jpg" || ext == ".jpeg" || ext == ".png" || ext == ".gif" || ext == ".bmp")
                 {
-                    var stream = await tempFile.OpenAsync(Windows.Storage.FileAccessMode.Read);
+                    using var stream = await tempFile.OpenAsync(Windows.Storage.FileAccessMode.Read);
                     var bitmapImage = new Microsoft.UI.Xaml.Media.Imaging.BitmapImage();
                     await bitmapImage.SetSourceAsync(stream);
                     ImageViewer.Source = bitmapImage;
@@ -685,9 +685,8 @@ public sealed partial class FileManagerPage : Microsoft.UI.Xaml.Controls.Page
             WinRT.Interop.WindowNative.GetWindowHandle(((App)Microsoft.UI.Xaml.Application.Current).MainWindow));
 
         string ext = System.IO.Path.GetExtension(item.Name);
-        // The save picker is limited to the file's own extension; a name with no extension adds an
-        // empty entry.
-        picker.FileTypeChoices.Add("File", new List<string>() { ext });
+        // The save picker is limited to the file's own extension; "." stands for a name with none.
+        picker.FileTypeChoices.Add("File", new List<string>() { ext == "" ? "." : ext });
         picker.SuggestedFileName = System.IO.Path.GetFileNameWithoutExtension(item.Name);
 
         var file = await picker.PickSaveFileAsync();
