@@ -50,31 +50,16 @@ public sealed partial class FileManagerPage : Page
 
         User? selectedUser = null;
 
-        userBox.TextChanged += async (s, args) =>
+        userBox.TextChanged += (s, args) =>
         {
             if (args.Reason == AutoSuggestionBoxTextChangeReason.UserInput)
             {
                 selectedUser = null;
                 dialog.IsPrimaryButtonEnabled = false;
             }
-            // Searches only on user typing and only from three characters up. Text set by choosing
-            // a suggestion does not start another search.
-            if (args.Reason == AutoSuggestionBoxTextChangeReason.UserInput && s.Text.Length > 2)
-            {
-                // Replies may arrive out of order while the user keeps typing, so a reply for text
-                // that has changed since is dropped.
-                string text = s.Text;
-                try
-                {
-                    var results = await _apiService.SearchUsersAsync(text);
-                    s.Description = null;
-                    if (s.Text == text) s.ItemsSource = results;
-                }
-                catch (Exception ex)
-                {
-                    s.Description = "Search failed: " + ex.Message;
-                }
-            }
+            // The page's user search: typed text of three characters up, replies for older text
+            // dropped, failures shown under the box.
+            UserSearchBox_TextChanged(s, args);
         };
         
         userBox.SuggestionChosen += (s, args) =>
