@@ -245,15 +245,22 @@ public sealed partial class FileManagerPage : Page
         // Drops from outside the app leave the list empty and do nothing here.
         if (target != null && target.IsFolderBool && _draggedItems.Count > 0)
         {
-            foreach (var fileToMove in _draggedItems.ToArray())
+            try
             {
-                // An item is never moved into itself; other items are moved one after another.
-                if (fileToMove.Id != target.Id)
+                foreach (var fileToMove in _draggedItems.ToArray())
                 {
-                    await _apiService.MoveFileAsync(fileToMove.Id, target.Id);
+                    // An item is never moved into itself; other items are moved one after another.
+                    if (fileToMove.Id != target.Id)
+                    {
+                        await _apiService.MoveFileAsync(fileToMove.Id, target.Id);
+                    }
                 }
+                await LoadFilesAsync();
             }
-            await LoadFilesAsync();
+            catch (Exception ex)
+            {
+                await ShowDialogAsync("Move Error", $"Failed to move the items: {ex.Message}");
+            }
         }
     }
     private void FileListGrid_Loaded(object sender, RoutedEventArgs e)
@@ -342,7 +349,8 @@ public sealed partial class FileManagerPage : Page
         {
             HideProgress();
             AppLog.Error("UploadRecordedFileAsync threw the following exception:", ex);
-            await ShowDialogAsync("Upload Error", $"Failed to upload recording: {ex.Message}\nThe recording is kept at {file.Path}.");
+            await ShowDialogAsync("Upload Error", uploaded ? $"The recording was uploaded, but the list could not be reloaded: {ex.Message}"
+                : $"Failed to upload recording: {ex.Message}\nThe recording is kept at {file.Path}.");
         }
         finally
         {

@@ -63,6 +63,10 @@ public sealed partial class FileManagerPage : Page
         }
     }
 
+    // WinUI allows one open ContentDialog per XamlRoot, so each recording warning is shown after
+    // the one before it has closed.
+    private Task _recordingWarningShown = Task.CompletedTask;
+
     private void OnRecordingWarning(object s, string msg)
     {
         // The warning can arrive off the UI thread, so the dialog is built and shown on the page's
@@ -76,9 +80,7 @@ public sealed partial class FileManagerPage : Page
                 CloseButtonText = "OK",
                 XamlRoot = this.XamlRoot
             };
-            // The show is not awaited; WinUI allows one open ContentDialog per XamlRoot, so a
-            // second warning while one is open fails inside the discarded task.
-            _ = dialog.ShowAsync();
+            _recordingWarningShown = _recordingWarningShown.ContinueWith(_ => dialog.ShowAsync().AsTask(), TaskScheduler.FromCurrentSynchronizationContext()).Unwrap();
         });
     }
 

@@ -196,8 +196,19 @@ namespace Talrevel.Views
                 // changes, such as setting Text on selection, are ignored.
                 if (a.Reason == AutoSuggestionBoxTextChangeReason.UserInput && s.Text.Length >= 2)
                 {
-                    var users = await _viewModel.SearchUsersAsync(s.Text);
-                    s.ItemsSource = users;
+                    // A reply for text that has changed since is dropped, and a failed search is
+                    // shown under the box.
+                    string text = s.Text;
+                    try
+                    {
+                        var users = await _viewModel.SearchUsersAsync(text);
+                        s.Description = null;
+                        if (s.Text == text) s.ItemsSource = users;
+                    }
+                    catch (Exception ex)
+                    {
+                        s.Description = "Search failed: " + ex.Message;
+                    }
                 }
             };
             panel.Children.Add(suggestBox);

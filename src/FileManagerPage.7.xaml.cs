@@ -115,10 +115,8 @@ namespace Talrevel.Views
                                 CloseButtonText = "OK",
                                 XamlRoot = this.XamlRoot
                             };
-                            // The dialog is fire-and-forget; if another ContentDialog is already
-                            // open, ShowAsync can fail and that failure is discarded with the
-                            // task.
-                            _ = warningDialog.ShowAsync();
+                            // Shown after the warning before it has closed, as in OnRecordingWarning.
+                            _recordingWarningShown = _recordingWarningShown.ContinueWith(_ => warningDialog.ShowAsync().AsTask(), TaskScheduler.FromCurrentSynchronizationContext()).Unwrap();
                         });
                     };
 
