@@ -103,22 +103,8 @@ namespace Talrevel.Views
                     }
 
                     _screenRecorder.SystemAudioDeviceId = _selectedSysAudioId;
-                    _screenRecorder.RecordingWarning += (s, msg) => {
-                        // RecordingWarning may be raised from the background recording task, so
-                        // the dialog is built on the page's dispatcher queue because UI objects
-                        // need the UI thread.
-                        DispatcherQueue.TryEnqueue(() => {
-                            var warningDialog = new ContentDialog
-                            {
-                                Title = "Recording Warning",
-                                Content = msg,
-                                CloseButtonText = "OK",
-                                XamlRoot = this.XamlRoot
-                            };
-                            // Shown after the warning before it has closed, as in OnRecordingWarning.
-                            _recordingWarningShown = _recordingWarningShown.ContinueWith(_ => warningDialog.ShowAsync().AsTask(), TaskScheduler.FromCurrentSynchronizationContext()).Unwrap();
-                        });
-                    };
+                    // Raised from the background recording task; the handler shows it on the UI thread.
+                    _screenRecorder.RecordingWarning += OnRecordingWarning;
 
                     // The flag flips only after the picker, temp file and recorder setup succeed,
                     // so a cancelled pick or a setup exception leaves the page in the idle state

@@ -560,20 +560,7 @@ public sealed partial class FileManagerPage : Microsoft.UI.Xaml.Controls.Page
     /// prints up to two decimals. For example, 1,572,864 gives "1.5 MB", and values above the TB
     /// range stay in TB.
     /// </summary>
-    private string FormatSize(long bytes)
-    {
-        string[] suffix = { "B", "KB", "MB", "GB", "TB" };
-        double dblBytes = bytes;
-        int i = 0;
-
-        while (dblBytes >= 1024 && i < suffix.Length - 1)
-        {
-            dblBytes /= 1024;
-            i++;
-        }
-
-        return $"{dblBytes:0.##} {suffix[i]}";
-    }
+    private string FormatSize(long bytes) => FileItem.FormatSize(bytes);
 
     private void RefreshStorageButton_Click(object sender, RoutedEventArgs e)
     {
