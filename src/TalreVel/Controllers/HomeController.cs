@@ -34,9 +34,9 @@ namespace TalreVel.Controllers
             byte[] result;
             string Domain = System.Configuration.ConfigurationManager.AppSettings["Domain"];
             string sPath = DateTime.Now.ToString("dd/MM/yyyy HH:mm:ss").Replace('.', '/');
-            var sPathy = sPath.Split(' ');
-            var sPath1 = sPathy[0].Split('/');
-            sPath = sPath1[0] + sPath1[1] + sPath1[2];
+            var dateAndTime = sPath.Split(' ');
+            var dateParts = dateAndTime[0].Split('/');
+            sPath = dateParts[0] + dateParts[1] + dateParts[2];
 
             var idFolder = Guid.NewGuid().ToString();
             string path = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Upload\\" + sPath + "\\" + idFolder.Substring(0, 2));
@@ -73,9 +73,9 @@ namespace TalreVel.Controllers
             //Cắt thumb
             string Domain = System.Configuration.ConfigurationManager.AppSettings["Domain"];
             string sPath = DateTime.Now.ToString("dd/MM/yyyy HH:mm:ss").Replace('.', '/');
-            var sPathy = sPath.Split(' ');
-            var sPath1 = sPathy[0].Split('/');
-            sPath = sPath1[0] + sPath1[1] + sPath1[2];
+            var dateAndTime = sPath.Split(' ');
+            var dateParts = dateAndTime[0].Split('/');
+            sPath = dateParts[0] + dateParts[1] + dateParts[2];
 
             var subFolder = Guid.NewGuid().ToString().Substring(0,2);
             string path = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Upload", sPath, subFolder);
@@ -88,13 +88,13 @@ namespace TalreVel.Controllers
             string fileNameResultThumb3 = path + "/" + Guid.NewGuid().ToString() + ".jpg";
 
             fileName = SitePath(fileName);
-            var job = new ImageJob(fileName, fileNameResultThumb1, new ResizeSettings("width=260" + ";height=236" + ";format=jpg;mode=crop;quality=60;scale=both"));
+            var job = new ImageJob(fileName, fileNameResultThumb1, new ResizeSettings("width=260;height=236;format=jpg;mode=crop;quality=60;scale=both"));
             job.Build();
 
-            job = new ImageJob(fileName, fileNameResultThumb2, new ResizeSettings("width=535" + ";height=486" + ";format=jpg;mode=crop;quality=60;scale=both"));
+            job = new ImageJob(fileName, fileNameResultThumb2, new ResizeSettings("width=535;height=486;format=jpg;mode=crop;quality=60;scale=both"));
             job.Build();
 
-            job = new ImageJob(fileName, fileNameResultThumb3, new ResizeSettings("width=918" + ";height=550" + ";format=jpg;mode=crop;quality=60;scale=both"));
+            job = new ImageJob(fileName, fileNameResultThumb3, new ResizeSettings("width=918;height=550;format=jpg;mode=crop;quality=60;scale=both"));
             job.Build();
 
 
@@ -167,9 +167,9 @@ namespace TalreVel.Controllers
             byte[] result;
             string Domain = System.Configuration.ConfigurationManager.AppSettings["Domain"];
             string sPath = DateTime.Now.ToString("dd/MM/yyyy HH:mm:ss").Replace('.', '/');
-            var sPathy = sPath.Split(' ');
-            var sPath1 = sPathy[0].Split('/');
-            sPath = sPath1[0] + sPath1[1] + sPath1[2];
+            var dateAndTime = sPath.Split(' ');
+            var dateParts = dateAndTime[0].Split('/');
+            sPath = dateParts[0] + dateParts[1] + dateParts[2];
 
             string path = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Upload", sPath);
             if (!Directory.Exists(path))
