@@ -271,13 +271,11 @@ public sealed partial class FileManagerPage : Page
     {
         try
         {
-            Windows.Graphics.Capture.GraphicsCaptureItem item = null!;
-            
             var window = WindowNative.GetWindowHandle((Application.Current as App)?.MainWindow);
             
             // Captures this app's own window. A null item means the capture could not be created,
             // and the method returns without a message.
-            item = Windows.Graphics.Capture.GraphicsCaptureItem.TryCreateFromWindowId(new Windows.UI.WindowId(Microsoft.UI.Win32Interop.GetWindowIdFromWindow(window).Value));
+            var item = Windows.Graphics.Capture.GraphicsCaptureItem.TryCreateFromWindowId(new Windows.UI.WindowId(Microsoft.UI.Win32Interop.GetWindowIdFromWindow(window).Value));
 
             if (item == null) return;
 
@@ -560,8 +558,7 @@ public sealed partial class FileManagerPage : Page
                 {
                     DispatcherQueue.TryEnqueue(() =>
                     {
-                        int value = DateTime.Now.Millisecond % 100;
-                        AudioLevelProgressBar.Value = Math.Min(100, (value / 100.0) * 100);
+                        AudioLevelProgressBar.Value = DateTime.Now.Millisecond % 100;
                     });
                 }
             }

@@ -20,8 +20,8 @@ public sealed partial class FileManagerPage
         try
         {
             var files = await _apiService.GetFilesAsync(null);
-            var rFolder = files.FirstOrDefault(f => f.IsFolderBool && f.Name == "Screen Recorder");
-            if (rFolder == null)
+            var recordingsFolder = files.FirstOrDefault(f => f.IsFolderBool && f.Name == "Screen Recorder");
+            if (recordingsFolder == null)
             {
                 bool created = await _apiService.CreateFolderAsync("Screen Recorder", null);
                 if (created)
@@ -29,13 +29,13 @@ public sealed partial class FileManagerPage
                     // The create call returns only a bool, so the root is listed again to learn
                     // the new folder's Id; if it still isn't found the Id stays null.
                     var updatedFiles = await _apiService.GetFilesAsync(null);
-                    rFolder = updatedFiles.FirstOrDefault(f => f.IsFolderBool && f.Name == "Screen Recorder");
-                    recordingsFolderId = rFolder?.Id;
+                    recordingsFolder = updatedFiles.FirstOrDefault(f => f.IsFolderBool && f.Name == "Screen Recorder");
+                    recordingsFolderId = recordingsFolder?.Id;
                 }
             }
             else
             {
-                recordingsFolderId = rFolder.Id;
+                recordingsFolderId = recordingsFolder.Id;
             }
         }
         catch (Exception)
@@ -109,20 +109,20 @@ public sealed partial class FileManagerPage
         try
         {
             var files = await _apiService.GetFilesAsync(null);
-            var sFolder = files.FirstOrDefault(f => f.IsFolderBool && f.Name == "Screenshots");
-            if (sFolder == null)
+            var screenshotsFolder = files.FirstOrDefault(f => f.IsFolderBool && f.Name == "Screenshots");
+            if (screenshotsFolder == null)
             {
                 bool created = await _apiService.CreateFolderAsync("Screenshots", null);
                 if (created)
                 {
                     var updatedFiles = await _apiService.GetFilesAsync(null);
-                    sFolder = updatedFiles.FirstOrDefault(f => f.IsFolderBool && f.Name == "Screenshots");
-                    screenshotsFolderId = sFolder?.Id;
+                    screenshotsFolder = updatedFiles.FirstOrDefault(f => f.IsFolderBool && f.Name == "Screenshots");
+                    screenshotsFolderId = screenshotsFolder?.Id;
                 }
             }
             else
             {
-                screenshotsFolderId = sFolder.Id;
+                screenshotsFolderId = screenshotsFolder.Id;
             }
 
             UploadProgressPanel.Visibility = Visibility.Visible;
@@ -171,8 +171,8 @@ public sealed partial class FileManagerPage
     }
 
     /// <summary>
-    /// Toggled is declared on a ToggleSwitch but reads IsChecked, so VirtualDriveToggle is assumed
-    /// to expose IsChecked.
+    /// Wired to both Checked and Unchecked of the VirtualDriveToggle button: checked mounts Z:,
+    /// unchecked unmounts it.
     /// </summary>
     private async void VirtualDriveToggle_Toggled(object sender, RoutedEventArgs e)
     {

@@ -52,7 +52,7 @@ namespace Talrevel.Views {
 
             try
             {
-                var (success, message2) = await _apiService.DeleteFileAsync(item.Id);
+                var (success, error) = await _apiService.DeleteFileAsync(item.Id);
                 if (success)
                 {
                     // The virtual drive service may be absent, in which case only the page is
@@ -72,7 +72,7 @@ namespace Talrevel.Views {
                     var errDialog = new ContentDialog
                     {
                         Title = "Error",
-                        Content = message2,
+                        Content = error,
                         CloseButtonText = "OK",
                         XamlRoot = this.XamlRoot
                     };

@@ -21,44 +21,44 @@ namespace Talrevel.Views;
 
 public sealed partial class FileManagerPage : Page 
 {
-    private void SetUploadProgress(double p)
+    private void SetUploadProgress(double progress)
     {
-        UploadProgressBar.Value = p;
+        UploadProgressBar.Value = progress;
     }
 
-    private void SetUploadStatus(string s)
+    private void SetUploadStatus(string status)
     {
-        UploadStatusText.Text = s;
+        UploadStatusText.Text = status;
     }
 
-    private void SetDownloadProgress(double p)
+    private void SetDownloadProgress(double progress)
     {
-        DownloadProgressBar.Value = p;
+        DownloadProgressBar.Value = progress;
     }
 
-    private void SetDownloadStatus(string s)
+    private void SetDownloadStatus(string status)
     {
-        DownloadStatusText.Text = s;
+        DownloadStatusText.Text = status;
     }
 
-    private async void UserSearchBox_TextChanged(AutoSuggestBox s, AutoSuggestBoxTextChangedEventArgs a)
+    private async void UserSearchBox_TextChanged(AutoSuggestBox sender, AutoSuggestBoxTextChangedEventArgs args)
     {
         // Only typed text triggers a search, so choosing a suggestion or setting Text from code
         // does not, and one or two characters are ignored.
-        if (a.Reason == AutoSuggestionBoxTextChangeReason.UserInput && s.Text.Length > 2)
+        if (args.Reason == AutoSuggestionBoxTextChangeReason.UserInput && sender.Text.Length > 2)
         {
             // Each keystroke starts its own search; a reply for text that has changed since is
             // dropped, so a slower earlier reply cannot overwrite the suggestions.
-            string text = s.Text;
+            string text = sender.Text;
             try
             {
                 var users = await _apiService.SearchUsersAsync(text);
-                s.Description = null;
-                if (s.Text == text) s.ItemsSource = users;
+                sender.Description = null;
+                if (sender.Text == text) sender.ItemsSource = users;
             }
             catch (Exception ex)
             {
-                s.Description = "Search failed: " + ex.Message;
+                sender.Description = "Search failed: " + ex.Message;
             }
         }
     }
@@ -67,7 +67,7 @@ public sealed partial class FileManagerPage : Page
     // the one before it has closed.
     private Task _recordingWarningShown = Task.CompletedTask;
 
-    private void OnRecordingWarning(object s, string msg)
+    private void OnRecordingWarning(object sender, string message)
     {
         // The warning can arrive off the UI thread, so the dialog is built and shown on the page's
         // dispatcher.
@@ -76,7 +76,7 @@ public sealed partial class FileManagerPage : Page
             var dialog = new ContentDialog
             {
                 Title = "Recording Warning",
-                Content = msg,
+                Content = message,
                 CloseButtonText = "OK",
                 XamlRoot = this.XamlRoot
             };

@@ -37,7 +37,7 @@ public sealed partial class FileManagerPage : Page
             // Counters are captured before any await, so later changes to the recorder cannot
             // change the failure test below.
             long initialBytesWritten = (long)(_screenRecorder?.TotalBytesWritten ?? 0);
-            long initialFramesWritten = (long)(_screenRecorder?.TotalFramesWritten ?? 0);
+            long initialFramesWritten = _screenRecorder?.TotalFramesWritten ?? 0;
             bool hadErrors = _screenRecorder?.HadErrors ?? false;
 
             // Check the size of the recorded file

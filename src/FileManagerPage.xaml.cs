@@ -330,7 +330,7 @@ public sealed partial class FileManagerPage : Microsoft.UI.Xaml.Controls.Page
                     // External apps don't work with virtual drives, copy to a writable temp directory
                     // (the process's: an unpackaged app has no ApplicationData temp folder)
                     var localTempFile = await tempFile.CopyAsync(await StorageFolder.GetFolderFromPathAsync(Path.GetTempPath()), tempFile.Name, Windows.Storage.NameCollisionOption.ReplaceExisting);
-                    var launcher = Windows.System.Launcher.LaunchFileAsync(localTempFile).AsTask();
+                    _ = Windows.System.Launcher.LaunchFileAsync(localTempFile);
                 }
             }
         }
@@ -434,7 +434,7 @@ public sealed partial class FileManagerPage : Microsoft.UI.Xaml.Controls.Page
                 // storage usage are reloaded either way, so partly uploaded batches still show up.
                 if (!token.IsCancellationRequested)
                 {
-                    UploadStatusText.Text = $"Complete!";
+                    UploadStatusText.Text = "Complete!";
                     UploadProgressBar.Value = 100;
                 }
                 
